@@ -240,8 +240,8 @@ namespace TattleTale
 		/// </summary>
 		private void updateDataInterval( int interval )
 		{
-			// Check if the interval has changed
-			if ( interval != this.dataTimer.Interval )
+			// Check if the interval has changed, or polling is off and may be turned back on
+			if ( interval != this.dataTimer.Interval || ! this.dataTimer.Enabled )
 			{
 				// Disable the timer and wait to be enabled again
 				if ( interval <= 0 )
@@ -432,20 +432,6 @@ namespace TattleTale
 
 							case "link":
 								newFeedItem.Link = child.InnerText.Trim();
-								// Only the first kept item's link is used to detect an update. On
-								// the first poll it just sets the baseline, so the icon does not
-								// blink at startup.
-								if ( curItem == 0 ) 
-								{
-									if (firstCheck)
-										this.lastItemHash = newFeedItem.Link;
-									else if ( ! newFeedItem.Link.Equals( lastItemHash ) )
-									{
-										updateFlagged = true;	
-										this.lastItemHash = newFeedItem.Link;
-									}
-										
-								}
 								break;
 
 							case "dc:creator":
@@ -459,7 +445,19 @@ namespace TattleTale
 					if ( newFeedItem.Title != null && newFeedItem.Link != null && newFeedItem.Source != null )
 					{
 						if( curItem == 0 )
+						{
 							lastLink = newFeedItem.Link;
+							// Only the first kept item's link is used to detect an update. On
+							// the first poll it just sets the baseline, so the icon does not
+							// blink at startup.
+							if (firstCheck)
+								this.lastItemHash = newFeedItem.Link;
+							else if ( ! newFeedItem.Link.Equals( lastItemHash ) )
+							{
+								updateFlagged = true;	
+								this.lastItemHash = newFeedItem.Link;
+							}
+						}
 
 						newFeedItem.Click += new System.EventHandler( this.onFeedMenuItemClick);
 
@@ -620,12 +618,12 @@ namespace TattleTale
 			// DataInterval.
 			this.loadSettings();
 
-			dataTimer = new System.Timers.Timer(this.settings.DataInterval);
+			dataTimer = new System.Timers.Timer();
 			dataTimer.Elapsed += new ElapsedEventHandler(this.dataTimer_Elapsed);
 			dataTimer.AutoReset = true;
-			// The timer runs only when DataInterval is positive, which matches the rule in
-			// updateDataInterval.
-			dataTimer.Enabled = ( this.settings.DataInterval > 0 );
+			// updateDataInterval sets the interval and starts the timer only when DataInterval is
+			// positive, as Timers.Timer rejects zero or less.
+			this.updateDataInterval( this.settings.DataInterval );
 
 			blinkTimer = new System.Timers.Timer( 750 );
 			blinkTimer.Elapsed += new ElapsedEventHandler( this.doBlink);
