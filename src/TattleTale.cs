@@ -322,10 +322,14 @@ namespace TattleTale
 		}
 
 		/// <summary>
-		/// Runs on a thread-pool thread every 750 ms and swaps between the two icons on each tick.
+		/// Runs on the form's thread every 750 ms and swaps between the two icons on each tick. A
+		/// tick queued before blinking stopped is ignored.
 		/// </summary>
 		private void doBlink(Object sender, ElapsedEventArgs e)
 		{
+			if ( ! this.blinkTimer.Enabled )
+				return;
+
 			if ( this.notifyIcon.Icon == this.offIcon )
 			{
 				notifyIcon.Icon = appIcon;
@@ -619,6 +623,8 @@ namespace TattleTale
 			this.loadSettings();
 
 			dataTimer = new System.Timers.Timer();
+			// Polls run on the form's thread, like Refresh, as they rebuild the menu.
+			dataTimer.SynchronizingObject = this;
 			dataTimer.Elapsed += new ElapsedEventHandler(this.dataTimer_Elapsed);
 			dataTimer.AutoReset = true;
 			// updateDataInterval sets the interval and starts the timer only when DataInterval is
@@ -626,6 +632,7 @@ namespace TattleTale
 			this.updateDataInterval( this.settings.DataInterval );
 
 			blinkTimer = new System.Timers.Timer( 750 );
+			blinkTimer.SynchronizingObject = this;
 			blinkTimer.Elapsed += new ElapsedEventHandler( this.doBlink);
 			blinkTimer.Enabled = false;
 

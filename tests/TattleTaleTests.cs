@@ -160,6 +160,24 @@ public class TattleTaleTests : IDisposable
 	}
 
 	[Fact]
+	public void PollingUpdatesTheMenuOnlyOnTheFormsThread()
+	{
+		WriteSettings(Version, 100, true);
+		feed = Feed(Item("Old", "bob"));
+		Start();
+		feed = Feed(Item("New", "alice"), Item("Old", "bob"));
+		Thread.Sleep(1000); // polls wait while the form's thread is busy
+		Assert.Equal("Old <bob>", Texts[0]);
+		for (int i = 0; i < 50 && Texts[0] != "New <alice>"; i++)
+		{
+			Application.DoEvents();
+			Thread.Sleep(100);
+		}
+		Assert.Equal(new[] { "New <alice>", "Old <bob>" }, Texts.Take(2));
+		Assert.True(Blinking);
+	}
+
+	[Fact]
 	public void OpeningCheckedItemClearsItsCheck()
 	{
 		feed = Feed(Item("News", "bob"));
