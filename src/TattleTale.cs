@@ -160,7 +160,7 @@ namespace TattleTale
 			// 
 			this.aboutMenuItem.Index = 6;
 			this.aboutMenuItem.Text = "About TattleTale";
-			this.aboutMenuItem.Click += new System.EventHandler(this.menuItem3_Click);
+			this.aboutMenuItem.Click += new System.EventHandler(this.aboutMenuItem_Click);
 			// 
 			// menuItem4
 			// 
@@ -171,7 +171,7 @@ namespace TattleTale
 			// 
 			this.quitMenuItem.Index = 8;
 			this.quitMenuItem.Text = "Exit";
-			this.quitMenuItem.Click += new System.EventHandler(this.menuItem1_Click);
+			this.quitMenuItem.Click += new System.EventHandler(this.quitMenuItem_Click);
 			// 
 			// TattleTale
 			// 
@@ -645,12 +645,12 @@ namespace TattleTale
 			this.updateData();
 		}
 
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void quitMenuItem_Click(object sender, System.EventArgs e)
 		{
 			this.Close();
 		}
 
-		private void menuItem3_Click(object sender, System.EventArgs e)
+		private void aboutMenuItem_Click(object sender, System.EventArgs e)
 		{
 			AboutPanel aboutPanel = new AboutPanel();
 			aboutPanel.TopMost = true;
