@@ -20,8 +20,8 @@ namespace TattleTale
 		private System.Windows.Forms.NotifyIcon notifyIcon;
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.ContextMenu mainMenu;
-		private System.Windows.Forms.MenuItem menuItem4;
-		private System.Windows.Forms.MenuItem menuItem5;
+		private System.Windows.Forms.MenuItem aboutSeparator;
+		private System.Windows.Forms.MenuItem refreshSeparator;
 		private System.Timers.Timer dataTimer;
 		private System.Timers.Timer blinkTimer;
 		
@@ -32,9 +32,9 @@ namespace TattleTale
 		private System.Windows.Forms.MenuItem aboutMenuItem;
 		private System.Windows.Forms.MenuItem quitMenuItem;
 		private System.Windows.Forms.MenuItem refreshMenuItem;
-		private System.Windows.Forms.MenuItem menuItem7;
+		private System.Windows.Forms.MenuItem feedSeparator;
 		private System.Windows.Forms.MenuItem homeMenuItem;
-		private System.Windows.Forms.MenuItem menuItem6;
+		private System.Windows.Forms.MenuItem homeSeparator;
 		private string lastItemHash;
 		private Type tattleTaleType;
 
@@ -92,14 +92,14 @@ namespace TattleTale
 			this.components = new System.ComponentModel.Container();
 			this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
 			this.mainMenu = new System.Windows.Forms.ContextMenu();
-			this.menuItem7 = new System.Windows.Forms.MenuItem();
+			this.feedSeparator = new System.Windows.Forms.MenuItem();
 			this.homeMenuItem = new System.Windows.Forms.MenuItem();
-			this.menuItem6 = new System.Windows.Forms.MenuItem();
+			this.homeSeparator = new System.Windows.Forms.MenuItem();
 			this.refreshMenuItem = new System.Windows.Forms.MenuItem();
-			this.menuItem5 = new System.Windows.Forms.MenuItem();
+			this.refreshSeparator = new System.Windows.Forms.MenuItem();
 			this.preferencesMenuItem = new System.Windows.Forms.MenuItem();
 			this.aboutMenuItem = new System.Windows.Forms.MenuItem();
-			this.menuItem4 = new System.Windows.Forms.MenuItem();
+			this.aboutSeparator = new System.Windows.Forms.MenuItem();
 			this.quitMenuItem = new System.Windows.Forms.MenuItem();
 			// 
 			// notifyIcon
@@ -112,21 +112,21 @@ namespace TattleTale
 			// mainMenu
 			// 
 			this.mainMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					 this.menuItem7,
+																					 this.feedSeparator,
 																					 this.homeMenuItem,
-																					 this.menuItem6,
+																					 this.homeSeparator,
 																					 this.refreshMenuItem,
-																					 this.menuItem5,
+																					 this.refreshSeparator,
 																					 this.preferencesMenuItem,
 																					 this.aboutMenuItem,
-																					 this.menuItem4,
+																					 this.aboutSeparator,
 																					 this.quitMenuItem});
 			this.mainMenu.Popup += new System.EventHandler(this.mainMenu_Popup);
 			// 
-			// menuItem7
+			// feedSeparator
 			// 
-			this.menuItem7.Index = 0;
-			this.menuItem7.Text = "-";
+			this.feedSeparator.Index = 0;
+			this.feedSeparator.Text = "-";
 			// 
 			// homeMenuItem
 			// 
@@ -134,10 +134,10 @@ namespace TattleTale
 			this.homeMenuItem.Text = "Jalnelix Feeds";
 			this.homeMenuItem.Click += new System.EventHandler(this.homeMenuItem_Click);
 			// 
-			// menuItem6
+			// homeSeparator
 			// 
-			this.menuItem6.Index = 2;
-			this.menuItem6.Text = "-";
+			this.homeSeparator.Index = 2;
+			this.homeSeparator.Text = "-";
 			// 
 			// refreshMenuItem
 			// 
@@ -145,10 +145,10 @@ namespace TattleTale
 			this.refreshMenuItem.Text = "Refresh";
 			this.refreshMenuItem.Click += new System.EventHandler(this.refreshMenuItem_Click);
 			// 
-			// menuItem5
+			// refreshSeparator
 			// 
-			this.menuItem5.Index = 4;
-			this.menuItem5.Text = "-";
+			this.refreshSeparator.Index = 4;
+			this.refreshSeparator.Text = "-";
 			// 
 			// preferencesMenuItem
 			// 
@@ -162,10 +162,10 @@ namespace TattleTale
 			this.aboutMenuItem.Text = "About TattleTale";
 			this.aboutMenuItem.Click += new System.EventHandler(this.aboutMenuItem_Click);
 			// 
-			// menuItem4
+			// aboutSeparator
 			// 
-			this.menuItem4.Index = 7;
-			this.menuItem4.Text = "-";
+			this.aboutSeparator.Index = 7;
+			this.aboutSeparator.Text = "-";
 			// 
 			// quitMenuItem
 			// 
