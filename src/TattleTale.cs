@@ -35,8 +35,8 @@ namespace TattleTale
 		private System.Windows.Forms.MenuItem feedSeparator;
 		private System.Windows.Forms.MenuItem homeMenuItem;
 		private System.Windows.Forms.MenuItem homeSeparator;
-		private string lastItemHash;
-		private Type tattleTaleType;
+		private string newestLink;
+		private Type tattleTaleMenuItemType;
 
 		private ApplicationSettings settings;
 		private string version;
@@ -455,11 +455,11 @@ namespace TattleTale
 							// the first poll it just sets the baseline, so the icon does not
 							// blink at startup.
 							if (firstCheck)
-								this.lastItemHash = newFeedItem.Link;
-							else if ( ! newFeedItem.Link.Equals( lastItemHash ) )
+								this.newestLink = newFeedItem.Link;
+							else if ( ! newFeedItem.Link.Equals( newestLink ) )
 							{
 								updateFlagged = true;	
-								this.lastItemHash = newFeedItem.Link;
+								this.newestLink = newFeedItem.Link;
 							}
 						}
 
@@ -524,7 +524,7 @@ namespace TattleTale
 			// placeholder, keep their text.
 			foreach( MenuItem item in this.mainMenu.MenuItems )
 			{
-				if ( tattleTaleType == item.GetType() )
+				if ( tattleTaleMenuItemType == item.GetType() )
 				{
 					tItem = (TattleTaleMenuItem) item;
 					fullText = tItem.Title;
@@ -556,9 +556,9 @@ namespace TattleTale
 			{
 				item = items[i];
 
-				// Exact type match on tattleTaleType selects only feed items. Removing an item
+				// Exact type match on tattleTaleMenuItemType selects only feed items. Removing an item
 				// shifts the later ones down, so the index and count are stepped back.
-				if ( tattleTaleType == item.GetType() )
+				if ( tattleTaleMenuItemType == item.GetType() )
 				{
 					newItem = (TattleTaleMenuItem) item;
 					links.Add( newItem.Link );
@@ -604,7 +604,7 @@ namespace TattleTale
 		{
 			// The type is looked up by name for the exact-type comparisons in clearMenuItems and
 			// updateMenuView.
-			tattleTaleType = Type.GetType("TattleTale.TattleTaleMenuItem");
+			tattleTaleMenuItemType = Type.GetType("TattleTale.TattleTaleMenuItem");
 
 			Assembly assembly = Assembly.GetExecutingAssembly();
 			this.version = assembly.GetName().Version.ToString();
