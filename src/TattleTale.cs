@@ -343,11 +343,8 @@ namespace TattleTale
 
 		private void notifyIcon_Click(object sender, System.EventArgs e)
 		{
-			NotifyIcon notifyIcon = null;
-			System.Type type = null;
-
-			notifyIcon = (NotifyIcon) sender;
-			type = notifyIcon.GetType();
+			NotifyIcon notifyIcon = (NotifyIcon) sender;
+			System.Type type = notifyIcon.GetType();
 
 			try 
 			{
